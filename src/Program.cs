@@ -118,7 +118,7 @@ namespace PEWorkbench
             // Searched only after the fixed install locations. Malformed PATH entries that make
             // Path.Combine throw are skipped.
             string path = Environment.GetEnvironmentVariable("PATH") ?? "";
-            foreach (string dir in path.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
+            foreach (string dir in path.Split(new char[] { Path.PathSeparator }, StringSplitOptions.RemoveEmptyEntries))
             {
                 try
                 {
@@ -241,7 +241,7 @@ namespace PEWorkbench
             try { File.AppendAllText(logFile, "\n===== " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " launcher: starting server =====\n", new UTF8Encoding(false)); } catch { }
             ProcessStartInfo psi = new ProcessStartInfo();
             psi.FileName = node;
-            psi.Arguments = "src\\server.js";
+            psi.Arguments = Path.Combine("src", "server.js");
             psi.WorkingDirectory = rootDir;
             psi.UseShellExecute = false;
             psi.CreateNoWindow = true;
