@@ -176,9 +176,9 @@ namespace PEWorkbench
                     {
                         if (File.Exists(Path.Combine(sub, "msedgewebview2.exe")))
                         {
-                            // Picks the highest folder name by case-insensitive string order, not
-                            // by numeric version, so "9.0" sorts above "10.0".
-                            if (best == null || string.Compare(Path.GetFileName(sub), Path.GetFileName(best), true) > 0) best = sub;
+                            // Picks the highest version; a folder name that is no version is skipped.
+                            Version v;
+                            if (Version.TryParse(Path.GetFileName(sub), out v) && (best == null || v > Version.Parse(Path.GetFileName(best)))) best = sub;
                         }
                     }
                 }
@@ -422,6 +422,7 @@ namespace PEWorkbench
             menu.Items.Add("退出", null, delegate { Program.Quitting = true; Program.ShutdownServer(); tray.Visible = false; Application.Exit(); });
             tray.ContextMenuStrip = menu;
             tray.DoubleClick += delegate { Show(); WindowState = FormWindowState.Normal; Activate(); };
+            tray.Visible = true;
 
             Shown += async delegate { await InitializeAsync(); };
             FormClosing += new FormClosingEventHandler(OnClosing);
