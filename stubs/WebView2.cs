@@ -83,7 +83,7 @@ namespace Microsoft.Web.WebView2.Core
                         if (page != null)
                         {
                             html = page;
-                            view.Text = WebUtility.HtmlDecode(Regex.Replace(page, "<[^>]*>", "")).Trim().Replace("\n", Environment.NewLine);
+                            view.Text = WebUtility.HtmlDecode(Regex.Replace(page, "<[^>]*>", "")).Trim();
                         }
                         EventHandler<CoreWebView2NavigationCompletedEventArgs> handler = NavigationCompleted;
                         if (handler != null) handler(this, new CoreWebView2NavigationCompletedEventArgs(page != null));
