@@ -425,7 +425,7 @@ namespace PEWorkbench
             tray.Visible = true;
 
             Shown += async delegate { await InitializeAsync(); };
-            FormClosing += new FormClosingEventHandler(OnClosing);
+            FormClosing += OnClosing;
         }
 
         async System.Threading.Tasks.Task InitializeAsync()
@@ -484,35 +484,35 @@ namespace PEWorkbench
         {
             // Runs at most once per shot file. An existing file, for example from a later
             // navigation after capture, stops any further capture.
-            if (Program.ShotFile == null || System.IO.File.Exists(Program.ShotFile)) return;
+            if (Program.ShotFile == null || File.Exists(Program.ShotFile)) return;
             if (webView.CoreWebView2 != null && e.IsSuccess)
             {
                 try
                 {
                     string title = await webView.CoreWebView2.ExecuteScriptAsync("document.title || ''");
                     // 页面标题另存到截图旁的 .txt 文件。
-                    try { System.IO.File.WriteAllText(Program.ShotFile + ".txt", "title=" + title); } catch { }
+                    try { File.WriteAllText(Program.ShotFile + ".txt", "title=" + title); } catch { }
                 }
                 catch { }
             }
             // 在独立线程里截图，避免阻塞 UI 线程。
-            System.Action capture = delegate()
+            Action capture = delegate()
             {
                 // Waits 3.5 s after navigation so the page can finish rendering before the
                 // capture.
-                System.Threading.Thread.Sleep(3500);
+                Thread.Sleep(3500);
                 try { CaptureWindow(Program.ShotFile); } catch { }
-                System.Threading.Thread.Sleep(600);
+                Thread.Sleep(600);
                 try
                 {
                     // The shutdown steps touch the form and tray, so they are marshalled back to
                     // the UI thread. BeginInvoke throws if the handle is gone, and that is
                     // swallowed.
-                    this.BeginInvoke(new System.Action(delegate()
+                    this.BeginInvoke(new Action(delegate()
                     {
                         Program.Quitting = true;
                         Program.RestartServer();
-                        System.Threading.Thread.Sleep(4000);
+                        Thread.Sleep(4000);
                         Program.ShutdownServer();
                         tray.Visible = false;
                         Application.Exit();
